@@ -54,8 +54,9 @@ namespace Pomelo.Booster.ConfigurationCollector.Tests
 
             File.WriteAllBytes(Path.Combine(_work, _id + "-a.png"), new byte[] { 5, 6, 7 });
             Assert.Equal(0, Run(mode, _work, "-c", _conn).ExitCode);
-            Assert.Equal(new byte[] { 5, 6, 7 }, Rows(table, "Bytes")[_id + "-a"]);
-            Assert.Equal(2, Rows(table, "Bytes").Count);
+            var rows = Rows(table, "Bytes");
+            Assert.Equal(new byte[] { 5, 6, 7 }, rows[_id + "-a"]);
+            Assert.Equal(2, rows.Count);
         }
 
         [Fact]
