@@ -74,17 +74,20 @@ namespace Pomelo.Booster.ConfigurationCollector
                 var process = new Process();
                 process.StartInfo.FileName = "jsonnet.exe";
                 process.StartInfo.Arguments = arg;
-                // Only stderr is redirected; it is read after WaitForExit, so a compiler that
-                // fills the stderr pipe before exiting could block the wait. The exit code is not
-                // checked, so a failed compile uploads whatever JSON file already exists at that
-                // path, or throws if none does.
+                // Only stderr is redirected; it is read before WaitForExit, so a compiler that
+                // fills the stderr pipe never blocks. A failed compile exits with 1 and uploads
+                // nothing, not even a JSON file left at that path by an earlier run.
                 process.StartInfo.RedirectStandardError = true;
                 process.StartInfo.UseShellExecute = false;
                 process.Start();
-                process.WaitForExit();
 
                 // Print result.
                 Console.WriteLine(process.StandardError.ReadToEnd());
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    Environment.Exit(1);
+                }
 
                 // Read result JSON.
                 var json = File.ReadAllText(Path.Combine(Environment.CurrentDirectory, name + ".json"));

@@ -33,6 +33,11 @@ namespace Pomelo.Booster.ConfigurationCollector.Tests
             File.WriteAllText(file, "local n = 3; { count: n + 4 }");
             Assert.Equal(0, Run("-f", file, "-c", _conn).ExitCode);
             Assert.Equal(new Dictionary<string, object> { [_id] = "{\n   \"count\": 7\n}\n" }, Rows("Configurations", "Json"));
+
+            File.WriteAllText(Path.Combine(_work, _id + ".json"), "{ \"count\": 0 }");
+            File.WriteAllText(file, "{ count: ");
+            Assert.Equal(1, Run("-f", file, "-c", _conn).ExitCode);
+            Assert.Equal(new Dictionary<string, object> { [_id] = "{\n   \"count\": 7\n}\n" }, Rows("Configurations", "Json"));
         }
 
         [Theory]
