@@ -24,8 +24,8 @@ namespace Pomelo.Booster.ConfigurationCollector
         static int _current = -1;
 
         /// <summary>
-        /// Stays -1 when none of -f, -i or -b is given, which falls through to the background
-        /// branch below.
+        /// Stays -1 when none of -f, -i or -b is given, which prints a missing argument and exits
+        /// with 1.
         /// </summary>
         static int mode = -1;
 
@@ -142,7 +142,7 @@ namespace Pomelo.Booster.ConfigurationCollector
                     }
                 }
             }
-            else
+            else if (mode == 2)
             {
                 var files = Directory.GetFiles(_file);
                 foreach (var file in files.Where(y => y.EndsWith(".png")))
@@ -166,6 +166,11 @@ namespace Pomelo.Booster.ConfigurationCollector
                         }
                     }
                 }
+            }
+            else
+            {
+                Console.WriteLine("Missing argument: -f, -i or -b");
+                Environment.Exit(1);
             }
         }
 
