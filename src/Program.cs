@@ -207,22 +207,22 @@ namespace Pomelo.Booster.ConfigurationCollector
             }
         }
 
-        private static void UpdateBackground(MySqlConnection conn, string id, byte[] icon)
+        private static void UpdateBackground(MySqlConnection conn, string id, byte[] background)
         {
             using (var cmd = new MySqlCommand("UPDATE `GameBackgrounds` SET `Bytes` = @p1 WHERE `Id` = @p2", conn))
             {
-                cmd.Parameters.Add(new MySqlParameter("p1", icon));
+                cmd.Parameters.Add(new MySqlParameter("p1", background));
                 cmd.Parameters.Add(new MySqlParameter("p2", id));
                 cmd.ExecuteNonQuery();
             }
         }
 
-        private static void InsertBackground(MySqlConnection conn, string id, byte[] icon)
+        private static void InsertBackground(MySqlConnection conn, string id, byte[] background)
         {
             using (var cmd = new MySqlCommand($"INSERT INTO `GameBackgrounds` (`Id`, `Bytes`) VALUES (@p1, @p2)", conn))
             {
                 cmd.Parameters.Add(new MySqlParameter("p1", id));
-                cmd.Parameters.Add(new MySqlParameter("p2", icon));
+                cmd.Parameters.Add(new MySqlParameter("p2", background));
                 cmd.ExecuteNonQuery();
             }
         }
